@@ -200,9 +200,7 @@ namespace SolviLor
                 throw new InvalidOperationException("appSettings section not found in config file.");
 
             try {
-                // "//add" searches the whole document, not just under appSettings, so an add
-                // element elsewhere with the same key can match first.
-                foreach (XmlNode node in appSettingsNode.SelectNodes("//add"))
+                foreach (XmlNode node in appSettingsNode.SelectNodes("add"))
                 {
                     XmlElement addElement = node as XmlElement;
                     if (addElement != null && addElement.GetAttribute("key") == key)
