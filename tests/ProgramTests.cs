@@ -44,11 +44,11 @@ public class ProgramTests
         return path;
     }
 
-    // The launcher is started without waiting, so its arguments are awaited.
-    static string LauncherArgs(string launcher)
+    // The arguments a script recorded; the launcher is started without waiting, so they are awaited.
+    static string RecordedArgs(string script)
     {
-        for (int i = 0; i < 100 && !File.Exists(launcher + ".args"); i++) Thread.Sleep(100);
-        return File.ReadAllText(launcher + ".args").Trim();
+        for (int i = 0; i < 100 && !File.Exists(script + ".args"); i++) Thread.Sleep(100);
+        return File.ReadAllText(script + ".args").Trim();
     }
 
     static string TempDir() => Directory.CreateTempSubdirectory().FullName;
@@ -58,7 +58,7 @@ public class ProgramTests
     {
         string installer = WriteScript(TempDir(), "setup", 7);
         Assert.Equal(7, Run(null, "installshield", installer, "a", "b"));
-        Assert.Equal("a b", File.ReadAllText(installer + ".args").Trim());
+        Assert.Equal("a b", RecordedArgs(installer));
     }
 
     [Fact]
@@ -85,7 +85,7 @@ public class ProgramTests
         try
         {
             Assert.Equal(0, Run(null, "proxy", "-game", "one", "noproxyhere", "two"));
-            Assert.Equal("-game one two", LauncherArgs(launcher));
+            Assert.Equal("-game one two", RecordedArgs(launcher));
         }
         finally { Directory.Delete(ConfigDir, true); }
     }
@@ -97,7 +97,7 @@ public class ProgramTests
         try
         {
             Assert.Equal(0, Run(null, "proxy", "x"));
-            Assert.Equal("x", LauncherArgs(launcher));
+            Assert.Equal("x", RecordedArgs(launcher));
         }
         finally { Directory.Delete("/:", true); }
     }
