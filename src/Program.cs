@@ -67,7 +67,8 @@ namespace SolviLor
                     // Reading Status is what actually queries the service manager;
                     // InvalidOperationException here means the service does not exist, and only
                     // that case counts as "not installed".
-                    status = winUpdateService.Status;
+                    using (winUpdateService)
+                        status = winUpdateService.Status;
                     return true;
                 }
                 catch (System.InvalidOperationException)
@@ -97,16 +98,15 @@ namespace SolviLor
             }
 
             string procArgs = "";
-            // args[1] must be present; with only "installshield" given this throws
-            // IndexOutOfRangeException before the try below, so Main never returns an exit code.
-            ProcessStartInfo procInfo = new ProcessStartInfo(args[1]);
+            // With only "installshield" given there is no file name, and starting fails in the try below.
+            ProcessStartInfo procInfo = new ProcessStartInfo(args.Length > 1 ? args[1] : "");
             procInfo.Arguments = "";
             procInfo.WindowStyle = ProcessWindowStyle.Normal;
 
             //Install shield sends the proxy two args: "installshield" otherexec.exe
 
             for (int i = 2; i < args.Length; ++i)
-                procInfo.Arguments += args[i] + " ";
+                procInfo.Arguments += (args[i].Contains(" ") ? "\"" + args[i] + "\"" : args[i]) + " ";
 
             try
             {
@@ -154,12 +154,9 @@ namespace SolviLor
 
             foreach (string argument in args)
             {
-                // Any argument containing "proxy" anywhere, in any case, is dropped, not just the
-                // leading verb, so a game argument with that text in it is lost too. Each kept
-                // argument gets a trailing space and no quoting, so arguments with spaces are
-                // split apart.
-                if (!argument.ToLower().Contains("proxy"))
-                    procInfo.Arguments += argument + " ";
+                // Only the "proxy" verb is dropped; an argument with spaces is quoted to stay whole.
+                if (argument.ToLower() != "proxy")
+                    procInfo.Arguments += (argument.Contains(" ") ? "\"" + argument + "\"" : argument) + " ";
             }
             // The launcher is started without waiting, and Main returns 0 whatever it does.
             Process.Start(procInfo);

@@ -34,12 +34,12 @@ public class ProgramTests
         return program.ExitCode;
     }
 
-    // A script that writes the arguments it got to <script>.args and exits with the given code.
+    // A script that writes the arguments it got, one a line, to <script>.args and exits with the given code.
     static string WriteScript(string dir, string name, int exitCode)
     {
         Directory.CreateDirectory(dir);
         string path = Path.Combine(dir, name);
-        File.WriteAllText(path, "#!/bin/sh\necho \"$@\" > \"$0.tmp\"; mv \"$0.tmp\" \"$0.args\"\nexit " + exitCode + "\n");
+        File.WriteAllText(path, "#!/bin/sh\nprintf '%s\\n' \"$@\" > \"$0.tmp\"; mv \"$0.tmp\" \"$0.args\"\nexit " + exitCode + "\n");
         File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         return path;
     }
@@ -57,8 +57,8 @@ public class ProgramTests
     public void InstallShieldRunsInstallerWithArgumentsAndReturnsItsExitCode()
     {
         string installer = WriteScript(TempDir(), "setup", 7);
-        Assert.Equal(7, Run(null, "installshield", installer, "a", "b"));
-        Assert.Equal("a b", RecordedArgs(installer));
+        Assert.Equal(7, Run(null, "installshield", installer, "a", "b c"));
+        Assert.Equal("a\nb c", RecordedArgs(installer));
     }
 
     [Fact]
@@ -84,8 +84,8 @@ public class ProgramTests
             "</appSettings></configuration>");
         try
         {
-            Assert.Equal(0, Run(null, "proxy", "-game", "one", "noproxyhere", "two"));
-            Assert.Equal("-game one two", RecordedArgs(launcher));
+            Assert.Equal(0, Run(null, "proxy", "-game", "one two"));
+            Assert.Equal("-game\none two", RecordedArgs(launcher));
         }
         finally { Directory.Delete(ConfigDir, true); }
     }
