@@ -60,10 +60,8 @@ namespace SolviLor
             {
                 try
                 {
-                    string windowsUpdateName = SERVICE_NAME;
                     ServiceControllerStatus status;
-                    ServiceController winUpdateService = null;
-                    winUpdateService = new ServiceController(windowsUpdateName);
+                    ServiceController winUpdateService = new ServiceController(SERVICE_NAME);
                     // Reading Status is what actually queries the service manager;
                     // InvalidOperationException here means the service does not exist, and only
                     // that case counts as "not installed".
@@ -97,7 +95,6 @@ namespace SolviLor
                 return -2;
             }
 
-            string procArgs = "";
             // With only "installshield" given there is no file name, and starting fails in the try below.
             ProcessStartInfo procInfo = new ProcessStartInfo(args.Length > 1 ? args[1] : "");
             procInfo.Arguments = "";
@@ -222,7 +219,7 @@ namespace SolviLor
                 string serviceInstallDir = ReadSetting(configFilePath, "ServiceEXEDirectory");
                 if (serviceInstallDir != null)
                 {
-                    foundPath = Path.Combine(serviceInstallDir, LAUNCHER_EXE); ;
+                    foundPath = Path.Combine(serviceInstallDir, LAUNCHER_EXE);
                     if (File.Exists(foundPath))
                         return foundPath;
                 }
