@@ -61,12 +61,12 @@ namespace SolviLor
                 try
                 {
                     ServiceControllerStatus status;
-                    ServiceController winUpdateService = new ServiceController(SERVICE_NAME);
+                    ServiceController patchService = new ServiceController(SERVICE_NAME);
                     // Reading Status is what actually queries the service manager;
                     // InvalidOperationException here means the service does not exist, and only
                     // that case counts as "not installed".
-                    using (winUpdateService)
-                        status = winUpdateService.Status;
+                    using (patchService)
+                        status = patchService.Status;
                     return true;
                 }
                 catch (System.InvalidOperationException)
@@ -138,14 +138,14 @@ namespace SolviLor
             }
 
             var proxyDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            string dir = LocatePatcherEXE(proxyDirectory);
+            string launcherPath = LocatePatcherEXE(proxyDirectory);
 
-            if (dir == null)
+            if (launcherPath == null)
             {
                 MessageBox.Show("Cannot find the Hi-Rez installation", "Hi-Rez/Steam Interface", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
-            ProcessStartInfo procInfo = new ProcessStartInfo(dir);
+            ProcessStartInfo procInfo = new ProcessStartInfo(launcherPath);
             procInfo.Arguments = "";
             procInfo.WindowStyle = ProcessWindowStyle.Normal;
 
@@ -241,7 +241,7 @@ namespace SolviLor
             pathsToTry.Add("C:\\Program Files\\Hi-Rez Studios");
             //For every hard drive on the machines, assume a typical installation.
             //First, build the paths for C: and copy them to the final list.
-            List<string> pathsToTry2 = new List<string>(pathsToTry);
+            List<string> allPathsToTry = new List<string>(pathsToTry);
             //Now for each additional installed DRIVE, add the paths on that drive as well.
             foreach (DriveInfo drive in DriveInfo.GetDrives())
             {
@@ -250,9 +250,9 @@ namespace SolviLor
                 // repeated check.
                 if (drive.DriveType != DriveType.Fixed && (drive.DriveType != DriveType.Removable || !drive.IsReady)) continue;
                 foreach (string path in pathsToTry)
-                    pathsToTry2.Add(drive.Name.Substring(0, 1) + path.Substring(1));
+                    allPathsToTry.Add(drive.Name.Substring(0, 1) + path.Substring(1));
             }
-            foreach (string path in pathsToTry2)
+            foreach (string path in allPathsToTry)
             {
                 if ( !Directory.Exists(path) )
                     continue;
